@@ -27,6 +27,9 @@ using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(GTA6_HUD.Main), "GTA6_HUD", "1.0.0", "")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace GTA6_HUD
 {
     public partial class Main : MelonMod
