@@ -1763,6 +1763,33 @@ namespace GTA6_HUD
             }
         }
 
+        private void UpdateWanted(float dt)
+        {
+            // While a spotter hunts, the level is at least the number of spotters (five at most)
+            // and the cooldown is held full. Out of sight it counts down, and at zero the level
+            // clears. With the wanted logic off there is no level.
+            spottedNow = pWantedOn.Value && spotters > 0;
+            if (!pWantedOn.Value) wantedLevel = 0;
+            else if (spottedNow)
+            {
+                wantedLevel = Math.Min(5, Math.Max(wantedLevel, spotters));
+                searchTimer = pWantedCooldown.Value;
+            }
+            else if (wantedLevel > 0)
+            {
+                searchTimer -= dt;
+                if (searchTimer <= 0f) { searchTimer = 0f; wantedLevel = 0; }
+            }
+
+            // The first wantedLevel stars are lit and the rest dim; the row fades in at 6 per
+            // second while there is a level and out at 3 per second without one.
+            for (int i = 0; i < stars.Length; i++)
+                stars[i].color = i < wantedLevel ? Color.white : new Color(0.3f, 0.3f, 0.3f, 0.6f);
+            bool show = wantedLevel > 0;
+            wantedAlpha = Mathf.MoveTowards(wantedAlpha, show ? 1f : 0f, dt * (show ? 6f : 3f));
+            wantedGroup.alpha = wantedAlpha;
+        }
+
         // ---- focus -------------------------------------
 
         private void UpdateFocus(float dt)
