@@ -207,7 +207,11 @@ namespace GTA6_HUD.Example
             }
         }
 
-        private static string F(float v, string format = "0.##") => (v + 0f).ToString(format, CultureInfo.InvariantCulture); // + 0 turns -0 into 0
+        private static string F(float v, string format = "0.##")
+        {
+            string s = v.ToString(format, CultureInfo.InvariantCulture);
+            return s.TrimStart('-').Trim('0', '.').Length == 0 ? s.TrimStart('-') : s; // no "-0"
+        }
         private static string V(Vector3 v) => "(" + F(v.x, "0.000") + ", " + F(v.y, "0.000") + ", " + F(v.z, "0.000") + ")";
     }
 
