@@ -29,11 +29,10 @@ namespace BoneLib.BoneMenu
     {
         public Element(string name, Color color)
         {
-            ElementName = name; ElementColor = color;
+            ElementName = name;
         }
 
         public string ElementName { get; }
-        public Color ElementColor { get; }
     }
 
     public class Page : Element
@@ -66,7 +65,7 @@ namespace BoneLib.BoneMenu
 
         public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float minValue, float maxValue, Action<float> callback)
         {
-            return Add(new FloatElement(name, color) { Value = startingValue, Increment = increment, MinValue = minValue, MaxValue = maxValue, Callback = callback });
+            return Add(new FloatElement(name, color) { Value = startingValue, MinValue = minValue, MaxValue = maxValue, Callback = callback });
         }
     }
 
@@ -90,7 +89,6 @@ namespace BoneLib.BoneMenu
         public FloatElement(string name, Color color) : base(name, color) { }
 
         public float Value { get; set; }
-        public float Increment { get; set; }
         public float MinValue { get; set; }
         public float MaxValue { get; set; }
         public Action<float> Callback { get; set; }

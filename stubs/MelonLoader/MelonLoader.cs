@@ -16,13 +16,11 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
-            SystemType = type; Name = name; Version = version; Author = author;
+            SystemType = type; Name = name;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
@@ -30,11 +28,7 @@ namespace MelonLoader
     {
         public MelonGameAttribute(string developer, string name)
         {
-            Developer = developer; Name = name;
         }
-
-        public string Developer { get; }
-        public string Name { get; }
     }
 
     public abstract class MelonMod
@@ -124,7 +118,7 @@ namespace MelonLoader
         {
             T value = default_value;
             if (saved != null && saved.ContainsKey(identifier)) value = TomletMain.To<T>(saved.GetValue(identifier));
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Description = description, Value = value };
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = value };
             entries.Add(entry);
             return entry;
         }
@@ -133,8 +127,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
-        public string Description { get; internal set; }
 
         internal abstract TomlValue ToToml();
     }

@@ -13,7 +13,7 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum FilterMode { Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Clamp = 1 }
-    [System.Flags] public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    [System.Flags] public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
     public class Canvas : Behaviour
     {
@@ -105,12 +105,11 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { rect = rect };
         }
     }
 
