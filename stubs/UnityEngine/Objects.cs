@@ -201,8 +201,7 @@ namespace UnityEngine
             t.parent = parent;
             t.children.AddRange(children);
             foreach (Transform child in children) child.parent = t;
-            destroyed = true;
-            gameObject.components.Remove(this);
+            Release();
         }
     }
 

@@ -1,7 +1,6 @@
 // Stand-in for Unity's rendering and UI types: Canvas, CanvasGroup, Camera, Shader, Material,
 // textures, Sprite, ImageConversion and UnityEngine.UI's Image, RawImage and Mask. They hold
 // their settings; nothing is drawn.
-using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -56,15 +55,13 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<string, int> ints = new Dictionary<string, int>(); // SetInt values
-
         public Material(Shader shader)
         {
         }
 
+        // Nothing is drawn here, so a shader property has nothing to change.
         public void SetInt(string name, int value)
         {
-            ints[name] = value;
         }
     }
 
