@@ -1950,11 +1950,13 @@ namespace GTA6_HUD
         {
             // Stage 1 waits 0.8 s, calls the reset again and moves to stage 2. Stage 2 waits
             // another 0.8 s, then sets timeScale to 1 and restores the saved physics step.
-            // Reaching real speed at any point ends the checks.
+            // Real speed ends the checks once the ignored second is over; inside it they only
+            // pause, so a slowdown begun while the trigger is ignored is still put back.
             if (resetStage == 0) return;
             if (Time.timeScale >= 0.99f)
             {
-                resetStage = 0; return;
+                if (Time.unscaledTime >= nativeIgnoreUntil) resetStage = 0;
+                return;
             }
             resetCheckT -= dt;
             if (resetCheckT > 0f) return;

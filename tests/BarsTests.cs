@@ -106,6 +106,14 @@ namespace GTA6_HUD.Tests
         }
 
         [Fact]
+        public void ASlowMoPressedJustAfterARefusalIsPutBack()
+        {
+            var game = new Game().Run("wait 0.5", "slowmo", "wait 0.1", "slowmo", "wait 2");
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(game.Logged("Focus ON"));
+        }
+
+        [Fact]
         public void LockoutBlocksFocusUntilItEnds()
         {
             var game = new Game("FocusSeconds = 1.0\nFocusLockoutSeconds = 4.0\nFocusKillRefill = 1.0\n")
