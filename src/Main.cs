@@ -1715,6 +1715,9 @@ namespace GTA6_HUD
                     }
                     // Destroyed or inactive bodies are skipped without changing any kill state.
                     if (npc.Body == null || !npc.Body.gameObject.activeInHierarchy) continue;
+                    // Alive again, as a pooled NPC respawned with the same brain is, so its next
+                    // death counts.
+                    npc.WasAlive = true;
                     if (npc.IsOmni)
                     {
                         // Mental states 3 and 4 = actively hunting you.

@@ -147,6 +147,12 @@ namespace GTA6_HUD.Tests
             var game = new Game().Run("npc A 5 5", "wait 1", "kill A", "wait 1");
             Assert.True(game.Logged("Focus: 1 kill(s) -> 0% to 20%"));
             Assert.Equal(0.2f * 258f, Game.Width("Focus_Fill"), 1);
+
+            // A pooled NPC comes back with the same brain and counts when killed again.
+            var brain = ((Dictionary<string, Il2CppSLZ.Marrow.AI.AIBrain>)game.Field(game.Host, "npcs"))["A"];
+            brain.isDead = brain.puppetMaster.isDead = false;
+            game.Run("wait 1", "kill A", "wait 1");
+            Assert.True(game.Logged("Focus: 1 kill(s) -> 20% to 40%"));
         }
 
         [Fact]
