@@ -267,8 +267,8 @@ namespace GTA6_HUD
         private bool radarBuilt, radarFailed;
         private bool radarArmed; // camera enabled for one frame to render the map
         /// <summary>
-        /// Set after the first map render. Until then the map image stays hidden and no shifting is
-        /// done.
+        /// Set after the first map render of a build. Until then the map image stays hidden and no
+        /// shifting is done.
         /// </summary>
         private bool haveRender;
         private float radarTimer, scanTimer, blipTimer;
@@ -311,8 +311,8 @@ namespace GTA6_HUD
         private float focusFlash;               // seconds of the red "blocked" flash
         private bool flashBlocked;              // true = ordinary Fusion lobby block, false = too few kills
         /// <summary>
-        /// -1 makes UpdateFocus place the marker on its first run. After that the marker moves only
-        /// when the threshold changes.
+        /// -1 makes UpdateFocus place the marker on its first run after a build. After that the
+        /// marker moves only when the threshold changes.
         /// </summary>
         private float tickShownAt = -1f;        // where the Focus needed-marker currently is
         /// <summary>
@@ -797,6 +797,7 @@ namespace GTA6_HUD
             // UpdateFocus uses to place the threshold marker.
             focusBar = new Bar(this, focusGroup.transform,     "Focus",   70f, 142f, 264f, 28f, 3f, Purple, BarDark);
             focusTick = MakeImage("FocusThreshold", focusGroup.transform, 70f, 145f, 3f, 22f, new Color(1f, 1f, 1f, 0.85f), null);
+            tickShownAt = -1f; // UpdateFocus places the new marker
 
             // Starting fills: full health, plus the current stamina and Focus values. Those are
             // fields, so they survive a rebuild.
@@ -821,6 +822,7 @@ namespace GTA6_HUD
             // px change row starts 70 px down, inside the 110 px canvas.
             deltaLabel = new GlyphLabel(this, moneyRoot.transform, "Delta", 38f, GlyphLabel.Align.Right, 296f, 70f, MoneyGreen);
             moneyLabel.SetText("$0");
+            shownBits = -1; // a rebuild redraws the balance on the next read
         }
 
         private void BuildRadar()
@@ -872,6 +874,7 @@ namespace GTA6_HUD
                     // Hidden until UpdateRadar records the first render, so an empty texture is
                     // never shown.
                     radarMap.enabled = false; // shown once the first render lands
+                    haveRender = false;
                 }
                 else
                 {
@@ -890,6 +893,8 @@ namespace GTA6_HUD
                 }
 
                 // Blip pool; each used blip per frame is positioned + coloured, the rest hidden.
+                // A rebuild starts a new pool, as the old images went with the old radar.
+                blipPool.Clear();
                 for (int i = 0; i < 40; i++)
                 {
                     // Created hidden. PlaceBlips activates as many images as there are blips and
@@ -939,6 +944,9 @@ namespace GTA6_HUD
         {
             // The texture is square, matching the square map image, and has a 16-bit depth buffer.
             int res = Mathf.Clamp(pMapRes.Value, 64, 512);
+            // A rebuild replaces the camera and texture of the last build, which scene loads keep.
+            if (radarCam != null) UnityEngine.Object.Destroy(radarCam.gameObject);
+            if (radarRT != null) UnityEngine.Object.Destroy(radarRT);
             radarRT = new RenderTexture(res, res, 16, RenderTextureFormat.ARGB32);
             radarRT.antiAliasing = 1;
             radarRT.filterMode = FilterMode.Bilinear;
@@ -2017,8 +2025,10 @@ namespace GTA6_HUD
             ammoLabel = new GlyphLabel(this, weaponRoot.transform, "Ammo", 58f, GlyphLabel.Align.Right, 296f, 0f, Color.white);
             // Sized per icon in SetIcon.
             weaponIcon = MakeImage("WeaponIcon", weaponRoot.transform, 0f, IconTop, IconMaxW, IconMaxH, Color.white, null);
-            // Hidden until SetIcon finds a sprite.
+            // Hidden until SetIcon finds a sprite. Forgetting the signature makes UpdateWeapon
+            // look the held item up again after a rebuild.
             weaponIcon.enabled = false;
+            lastSig = null;
         }
 
         /// <summary>

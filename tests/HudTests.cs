@@ -98,6 +98,20 @@ namespace GTA6_HUD.Tests
         }
 
         [Fact]
+        public void AHudTheGameTearsDownIsRebuiltInFull()
+        {
+            var game = new Game().Run("bits 500", "npc A 5 5", "hold right M1911 gun 7", "wait 1");
+            foreach (string c in Canvases) UnityEngine.Object.Destroy(Game.Find(c));
+            game.Run("wait 1");
+
+            Assert.Equal(2, game.Count("HUD built."));
+            Assert.True(Game.Get<UnityEngine.UI.RawImage>("RadarMap").enabled);
+            Assert.True(Game.Find("Blip0").activeSelf);
+            Assert.Equal("$500", game.Text("moneyLabel"));
+            Assert.True(Game.Get<UnityEngine.UI.Image>("WeaponIcon").enabled);
+        }
+
+        [Fact]
         public void SceneChangeEndsFocusAndKeepsTheHud()
         {
             var game = new Game().Run("wait 0.1", "menu Fill Focus (test)", "slowmo", "wait 0.5");
