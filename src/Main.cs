@@ -17,7 +17,6 @@ using System.Text;
 using BoneLib;
 using BoneLib.BoneMenu;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Data;
@@ -754,7 +753,7 @@ namespace GTA6_HUD
                 // Any exception in the calls above reaches the catch and sets buildFailed. Radar
                 // errors are the exception, because BuildRadar catches its own.
                 built = true; visible = true;
-                LoggerInstance.Msg($"HUD built.");
+                LoggerInstance.Msg("HUD built.");
             }
             catch (Exception ex)
             {
@@ -2049,7 +2048,7 @@ namespace GTA6_HUD
             catch { }
 
             // Prefer a hand that really holds a Gun; fall back to whatever is in a hand.
-            var gun = default(Gun);
+            Gun gun = null;
             GameObject held = null;
             GameObject[] hands = { right, left };
             // The right hand is checked first, and a Gun on the object, a child or a parent
@@ -2090,7 +2089,7 @@ namespace GTA6_HUD
 
             // Ammo: reserve first, then the rounds in the magazine in grey (0 without a magazine).
             // Not a gun: no ammo text.
-            if (gun == null) { ammoLabel.SetText("", -1, default(Color)); return; }
+            if (gun == null) { ammoLabel.SetText(""); return; }
 
             int loaded = 0;
             // With no magazine, or on an error, the loaded count stays 0.
@@ -2321,7 +2320,7 @@ namespace GTA6_HUD
             // decode. The texture uses trilinear filtering and clamped edges; the sprite is
             // centred at 100 pixels per unit, and both are kept when unused assets are unloaded.
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, mips);
-            if (!ImageConversion.LoadImage(tex, (Il2CppStructArray<byte>)bytes)) return null;
+            if (!ImageConversion.LoadImage(tex, bytes)) return null;
             tex.filterMode = FilterMode.Trilinear;
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.anisoLevel = 4;
