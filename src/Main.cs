@@ -1562,25 +1562,25 @@ namespace GTA6_HUD
         {
             // The limits are 131 px and 91 px: half of 280x200 less 9 px, so a 14 px blip stays
             // inside the display.
-            float lim = RadarW * 0.5f - 9f;   // horizontal limit
+            float limX = RadarW * 0.5f - 9f;  // horizontal limit
             float limZ = RadarH * 0.5f - 9f;  // vertical limit
             foreach (Blip b in list)
             {
                 if (used >= blipPool.Count) break;
                 // Offsets from the head in world x and z, rotated with the same cos and sin as the
                 // map.
-                float dN = b.P.x - posNow.x, dE = b.P.z - posNow.z;
-                float lxE = dN * c - dE * sn;
-                float lzE = dN * sn + dE * c;
-                float x = lxE * pxPerM;
-                float z = lzE * pxPerM;
+                float dx = b.P.x - posNow.x, dz = b.P.z - posNow.z;
+                float lx = dx * c - dz * sn;
+                float lz = dx * sn + dz * c;
+                float x = lx * pxPerM;
+                float z = lz * pxPerM;
                 // An out-of-range blip is scaled back along its own direction until one axis
                 // reaches its limit. For example, (200, 50) gives a factor of min(131/200, 91/50)
                 // = 0.655, so it is drawn at (131, 32.75), 10 px wide, at 65% alpha.
-                bool clamped = Mathf.Abs(x) > lim || Mathf.Abs(z) > limZ;
+                bool clamped = Mathf.Abs(x) > limX || Mathf.Abs(z) > limZ;
                 if (clamped)
                 {
-                    float scale = Mathf.Min(lim / Mathf.Max(0.001f, Mathf.Abs(x)), limZ / Mathf.Max(0.001f, Mathf.Abs(z)));
+                    float scale = Mathf.Min(limX / Mathf.Max(0.001f, Mathf.Abs(x)), limZ / Mathf.Max(0.001f, Mathf.Abs(z)));
                     x *= scale;
                     z *= scale;
                 }
@@ -2154,12 +2154,12 @@ namespace GTA6_HUD
             if (string.IsNullOrEmpty(s)) return "";
             var sb = new StringBuilder(s.Length);
             int depth = 0;
-            foreach (char ch0 in s.ToLowerInvariant())
+            foreach (char ch in s.ToLowerInvariant())
             {
-                if (ch0 == '[' || ch0 == '(') { depth++; continue; }
-                if (ch0 == ']' || ch0 == ')') { depth = Math.Max(0, depth - 1); continue; }
+                if (ch == '[' || ch == '(') { depth++; continue; }
+                if (ch == ']' || ch == ')') { depth = Math.Max(0, depth - 1); continue; }
                 if (depth > 0) continue;
-                if (char.IsLetterOrDigit(ch0)) sb.Append(ch0);
+                if (char.IsLetterOrDigit(ch)) sb.Append(ch);
             }
             return sb.ToString();
         }
