@@ -190,13 +190,13 @@ namespace GTA6_HUD
         // can't be loaded, falls back to the normal depth-tested draw.
         private Material uiMat;
 
-        // aim mapping in user data
+        // icon mapping in user data
         private string userDir;
         /// <summary>
         /// The first keyword contained in the name blob wins, and these entries are checked before
         /// the built-in maps.
         /// </summary>
-        private readonly List<(string kw, string icon)> userMap = new List<(string, string)>(); // aim mapping (user file)
+        private readonly List<(string kw, string icon)> userMap = new List<(string, string)>(); // icon mapping (user file)
 
         /// <summary>
         /// Accumulators in unscaled time: fastTimer paces the 10 Hz health poll and slowTimer the 4
@@ -320,7 +320,7 @@ namespace GTA6_HUD
         /// </summary>
         private bool nativeSaved;       // restored on scene change / mod off
         private bool nativeSetting;
-        private Image focusTick;        // thin marker at pMinToActivate on the meter
+        private Image focusTick;        // thin marker at pFocusMin on the meter
         /// <summary>
         /// slowActive is true while a Focus session runs and the meter drains.
         /// </summary>
@@ -1763,13 +1763,13 @@ namespace GTA6_HUD
             wantedGroup.blocksRaycasts = false;
             wantedGroup.alpha = 0f;
             Sprite starSprite = SpriteFromBytes(ReadResource("Wanted/star.png"), mips: true);
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < stars.Length; i++)
             {
                 // Stars are 48 px wide on a 52 px pitch, with the last one ending 4 px from the
                 // right edge. x = 300 - 4 - (5 - i) x 52 + 4, so star 0 is at 40 px and star 4 at
                 // 248 px, ending at 296.
                 stars[i] = MakeImage("Star" + i, wantedRoot.transform,
-                    WantedW - 4f - (5 - i) * 52f + 4f, 4f, 48f, 48f, Color.white, starSprite);
+                    WantedW - 4f - (stars.Length - i) * 52f + 4f, 4f, 48f, 48f, Color.white, starSprite);
             }
         }
 
@@ -1782,7 +1782,7 @@ namespace GTA6_HUD
             if (!pWantedOn.Value) wantedLevel = 0;
             else if (spottedNow)
             {
-                wantedLevel = Math.Min(5, Math.Max(wantedLevel, spotters));
+                wantedLevel = Math.Min(stars.Length, Math.Max(wantedLevel, spotters));
                 searchTimer = pWantedCooldown.Value;
             }
             else if (wantedLevel > 0)
